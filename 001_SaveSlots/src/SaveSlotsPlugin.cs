@@ -338,7 +338,7 @@ namespace SaveSlots
                     justLoaded = false;
                     var cp = pendingCheckpoint;
                     pendingCheckpoint = null;
-                    if (cp != null && cp.kind != CpKind.Start)
+                    if (cp != null && cp.kind != CpKind.None)
                     {
                         if (cp.scene == scene) StartRestore(stage, cp);
                         else Log.LogWarning("Checkpoint was saved in " + cp.scene + " but the run loaded into " + scene + "; it starts from the stage start.");

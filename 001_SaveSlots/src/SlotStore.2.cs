@@ -17,7 +17,7 @@ namespace SaveSlots;
 /// quicksave.peak is always the resumable game. A slot holds a verbatim snapshot of that same
 /// resumable state. Acquiring a slot copies the chosen file over quicksave.peak.
 /// </summary>
-internal static class SlotStore
+internal static partial class SlotStore
 {
     internal static string Folder
     {
@@ -332,7 +332,7 @@ internal sealed class ParsedSave
     internal string[] playerHashedIds;
 }
 
-internal sealed class SlotInfo
+internal sealed partial class SlotInfo
 {
     internal string runId;
     internal bool usable;

@@ -11,7 +11,7 @@ namespace SaveSlots
     // What the menu reads and what gets written when a save lands in a slot: the same
     // information ProperSave's menu page shows (where and when it was saved) plus the
     // checkpoint made with it (where in the run it comes back to).
-    internal class SlotInfo
+    internal partial class SlotInfo
     {
         public int slot;
         public bool exists;
@@ -163,7 +163,7 @@ namespace SaveSlots
 
     // One file per slot in the plugin's folder: a header the menu reads, the checkpoint,
     // then the ProperSave save itself.
-    internal static class SlotStore
+    internal static partial class SlotStore
     {
         /// <summary>
         /// The file starts with Magic, then the version. Read accepts this version and older ones,

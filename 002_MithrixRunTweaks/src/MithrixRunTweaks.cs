@@ -155,8 +155,8 @@ namespace MithrixRunTweaks
             // included, so the damage is capped before they see it. It also records the pool
             // before the hit.
             h.Patch(tdp,
-                prefix:  new HarmonyMethod(typeof(MithrixDefenses), "CapPrefix") { priority = Priority.First },
-                postfix: new HarmonyMethod(typeof(MithrixDefenses), "CapPostfix"));
+                prefix:  new HarmonyMethod(typeof(Cap), "CapPrefix") { priority = Priority.First },
+                postfix: new HarmonyMethod(typeof(Cap), "CapPostfix"));
 
             // vanilla's own super armor is skipped while a rule for the current phase is on
             h.Patch(AccessTools.Method(typeof(BrotherSuperArmorController), "OnDamageDealtServer"),
@@ -414,6 +414,8 @@ namespace MithrixRunTweaks
 
         // --- uncapped adaptive armor + soft damage cap ---
 
+        // Harmony keeps one __state per patch class, so the cap's patches have a class of their own.
+        static class Cap {
         struct CapHit
         {
             public float hp;
@@ -475,6 +477,7 @@ namespace MithrixRunTweaks
                     __instance.adaptiveArmorValue = a;
             }
             catch { }
+        }
         }
 
         // --- health and Adaptive Armor baseline ---
