@@ -101,11 +101,18 @@ public static class RoR2World
         return body;
     }
 
-    // Back in the lobby with no run, no slots, no ProperSave saves and nothing left from a test.
-    public static void ToLobby()
+    // Back in the lobby with no run, no slots, no ProperSave saves and nothing left from a test;
+    // with clean false the slots, saves and scenes stay.
+    public static void ToLobby(bool clean = true)
     {
         Boot();
         if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject);
+        if (!clean)
+        {
+            NetworkManager.singleton.ServerChangeScene("lobby");
+            TestHost.Seconds(0.1f);
+            return;
+        }
         ProperSave.Loading.IsLoading = false;
         ProperSave.ProperSavePlugin.CurrentSave = null;
         SaveSlotsPlugin.activeSlot = SaveSlotsPlugin.nextNewRunSlot = -1;

@@ -456,8 +456,11 @@ namespace RoR2
         private static Dictionary<string, MethodInfo> FindCommands()
         {
             var found = new Dictionary<string, MethodInfo>();
+            var game = typeof(Console).Assembly.GetName().Name;
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
+                // The game's own assembly and the mods built against it.
+                if (assembly != typeof(Console).Assembly && assembly.GetReferencedAssemblies().All(a => a.Name != game)) continue;
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
