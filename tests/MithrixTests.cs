@@ -263,6 +263,7 @@ public class MithrixTests
         var go = new GameObject("Teleporter");
         var tp = go.AddComponent<TeleporterInteraction>();
         tp.bossGroup = go.AddComponent<BossGroup>();
+        Host.Frame();
         Assert.Equal(0, tp.shrineBonusStacks);
         Host.Frame();
         return tp;

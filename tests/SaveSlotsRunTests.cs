@@ -290,6 +290,7 @@ public class SaveSlotsRunTests
         Assert.Equal(new[] { false, false, true }, vrc.phaseEncounters.Select(e => e.hasSpawnedServer));
         Assert.True(SaveSlotsPlugin.Flat(RoR2World.PlayerBody.footPosition - new Vector3(0f, 0f, 2000f)) < 5f);
         Assert.True(VoidlingRework.VoidlingReworkPlugin.CheckpointStartPhase9);
+        Assert.Equal(4, SlotStore.Read(0, false).checkpoint.phase);
 
         var info = SlotStore.Read(0, true);
         info.checkpoint.scene = "moon2";

@@ -245,6 +245,7 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal MonoBehaviour owner;
         internal float resumeAt;
+        internal int steppedFrame;
         internal Coroutine waitingOn;
         internal bool done;
     }
@@ -447,6 +448,7 @@ namespace UnityEngine
 
         private static void Step(Coroutine co)
         {
+            co.steppedFrame = Time.frameCount;
             while (co.stack.Count > 0)
             {
                 var top = co.stack.Peek();
@@ -479,7 +481,7 @@ namespace UnityEngine
             foreach (var co in coroutines.ToList())
             {
                 if (!co.owner || !co.owner.gameObject.activeInHierarchy) { co.done = true; coroutines.Remove(co); continue; }
-                if (Time.time < co.resumeAt || co.waitingOn != null && !co.waitingOn.done) continue;
+                if (co.steppedFrame == Time.frameCount || Time.time < co.resumeAt || co.waitingOn != null && !co.waitingOn.done) continue;
                 co.waitingOn = null;
                 Step(co);
                 if (co.done) coroutines.Remove(co);
