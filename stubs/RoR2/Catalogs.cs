@@ -55,7 +55,6 @@ namespace RoR2
     {
         internal static readonly List<SceneDef> defs = new List<SceneDef>();
         public static SceneDef GetSceneDefFromSceneName(string sceneName) => defs.FirstOrDefault(d => d.cachedName == sceneName);
-        internal static IEnumerable<SceneDef> allSceneDefs => defs;
     }
 
     public enum BodyIndex { None = -1 }
