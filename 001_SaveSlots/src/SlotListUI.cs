@@ -340,8 +340,6 @@ internal sealed class SlotListUI : MonoBehaviour
         // Cloning the sign's text keeps its font and material for the title.
         var item = Instantiate(template.gameObject, parent, false);
         item.name = name;
-        // The sign's LocalizeText would put its key back over the title, as in CloneBoardButton.
-        foreach (var localize in item.GetComponentsInChildren<Portningsbolaget.LocalizeText>(true)) { localize.enabled = false; Destroy(localize); }
         var text = item.GetComponent<TMP_Text>();
         var rect = text.rectTransform;
         rect.localRotation = Quaternion.identity;

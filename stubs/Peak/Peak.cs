@@ -123,7 +123,7 @@ namespace Peak
             button.targetGraphic = sign.GetComponent<Image>();
             var label = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));
             label.transform.SetParent(sign.transform, false);
-            label.AddComponent<LocalizeText>().key = key;
+            sign.AddComponent<LocalizeText>().key = key;
             return button;
         }
 
@@ -149,7 +149,7 @@ namespace Peak
 
 namespace Portningsbolaget
 {
-    // Shows the text for its key in the game's language (here the key itself).
+    // Shows the text for its key in the game's language (here the key itself), in its label.
     public class LocalizeText : MonoBehaviour
     {
         public string key = string.Empty;
@@ -160,7 +160,7 @@ namespace Portningsbolaget
 
         private void Apply()
         {
-            var text = GetComponent<TMP_Text>();
+            var text = GetComponentInChildren<TMP_Text>();
             if (text) text.text = key;
         }
     }
