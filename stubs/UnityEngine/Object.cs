@@ -65,7 +65,6 @@ namespace UnityEngine
             var copy = World.CloneTree(source, map);
             copy.name = source.name + "(Clone)";
             copy.transform.SetParent(parent, worldPositionStays);
-            World.Wake(copy);
             return (T)map[original];
         }
 
@@ -206,7 +205,7 @@ namespace UnityEngine
             if (newParent != null) newParent.children.Add(this);
             else gameObject.sceneField = scene;
             if (worldPositionStays) position = world;
-            if (gameObject.activeInHierarchy) World.Wake(gameObject);
+            World.Wake(gameObject);
         }
 
         public Transform Find(string path)
