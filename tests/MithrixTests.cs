@@ -35,12 +35,7 @@ public class MithrixTests
     {
         T was = entry.Value;
         entry.Value = value;
-        return new Restore(() => entry.Value = was);
-    }
-
-    private sealed class Restore(Action undo) : IDisposable
-    {
-        public void Dispose() => undo();
+        return new TestHost.Undo(() => entry.Value = was);
     }
 
     internal static ConfigEntry<T> Setting<T>(Type part, string field) => Traverse.Create(part).Field(field).GetValue<ConfigEntry<T>>();
@@ -101,7 +96,7 @@ public class MithrixTests
         };
         var counts = patched.Select(PatchCount).ToArray();
         Assert.All(counts, c => Assert.True(c > 0));
-        var infos = Chainloader.PluginInfos.ToDictionary(kv => kv.Key, kv => kv.Value);
+        var kept = TestHost.KeepPluginInfos();
         var (instance, log) = (MithrixRunTweaksPlugin.Instance, MithrixRunTweaksPlugin.Log);
         try
         {
@@ -115,8 +110,7 @@ public class MithrixTests
         finally
         {
             (MithrixRunTweaksPlugin.Instance, MithrixRunTweaksPlugin.Log) = (instance, log);
-            Chainloader.PluginInfos.Clear();
-            foreach (var kv in infos) Chainloader.PluginInfos[kv.Key] = kv.Value;
+            kept.Dispose();
         }
     }
 

@@ -29,11 +29,9 @@ internal static class PeakWorld
     // plug-in list is given back as it was.
     public static void Start()
     {
-        var others = Chainloader.PluginInfos.ToList();
+        using var kept = TestHost.KeepPluginInfos();
         TestHost.ClearLog();
         Chainloader.Start(typeof(SaveSlots.Plugin));
-        Chainloader.PluginInfos.Clear();
-        foreach (var p in others) Chainloader.PluginInfos[p.Key] = p.Value;
     }
 
     public static void Reset()

@@ -27,21 +27,6 @@ public class SaveSlotsLobbyTests
         Scenes.Plains();
     }
 
-    private static string ProperSaveFile(string name) => Path.Combine(Application.persistentDataPath, "ProperSave", "Saves", name + ".sav");
-
-    // A ProperSave save of the run being played, made before SaveSlots was installed.
-    private static void WriteProperSave(string name, string userId = null)
-    {
-        var header = new SaveFileHeader();
-        header.FillFromCurrentRun();
-        if (userId != null) header.Users[0].UserId = userId;
-        var body = new SaveFile();
-        body.FillFromCurrentRun();
-        using var w = new BinaryWriter(File.Create(ProperSaveFile(name)));
-        header.Write(w, true);
-        body.Write(w, false);
-    }
-
     private static string Text(Component c) => c.GetComponentInChildren<TextMeshProUGUI>(true).text;
 
     private static Transform Row(int slot) => Scenes.Find<Transform>("Slot" + slot);
@@ -62,7 +47,7 @@ public class SaveSlotsLobbyTests
     {
         RoR2World.StartRun();
         Scenes.Go("goolake");
-        WriteProperSave("save_a");
+        Scenes.WriteProperSave("save_a");
         RoR2World.ToLobby(false);
 
         SlotMenu.Open();
@@ -71,7 +56,7 @@ public class SaveSlotsLobbyTests
         Assert.Equal(("goolake", 2, "ProperSave save", "Player 1 (Commando)", "CommandoBody"), (info.scene, info.stage, info.kindLabel, info.players.Single(), info.hostBody));
         Assert.Null(info.checkpoint);
         Assert.StartsWith("save_a|", File.ReadAllLines(Path.Combine(SaveSlotsPlugin.Folder, "propersave_imported.txt")).Single());
-        Assert.True(File.Exists(ProperSaveFile("save_a")));
+        Assert.True(File.Exists(Scenes.ProperSaveFile("save_a")));
         Assert.True(SaveSlotsPlugin.LoadSlot(1));
     }
 
@@ -81,18 +66,18 @@ public class SaveSlotsLobbyTests
     public void Import_NewerSaveAgainFullSlotsAndSoloSave()
     {
         RoR2World.StartRun();
-        WriteProperSave("save_b", "someone else");
+        Scenes.WriteProperSave("save_b", "someone else");
         RoR2World.ToLobby(false);
         SlotMenu.Open();
         Assert.Equal("Imported your ProperSave save into slot 2.", SlotMenu.status);
         Reopen();
         Assert.Null(SlotMenu.status);
 
-        File.SetLastWriteTime(ProperSaveFile("save_b"), DateTime.Now.AddHours(1));
+        File.SetLastWriteTime(Scenes.ProperSaveFile("save_b"), DateTime.Now.AddHours(1));
         Reopen();
         Assert.Equal("Imported your ProperSave save into slot 3.", SlotMenu.status);
 
-        File.SetLastWriteTime(ProperSaveFile("save_b"), DateTime.Now.AddHours(2));
+        File.SetLastWriteTime(Scenes.ProperSaveFile("save_b"), DateTime.Now.AddHours(2));
         for (int i = 3; i < 6; i++) File.Copy(SlotStore.PathFor(0), SlotStore.PathFor(i));
         Reopen();
         Assert.StartsWith("Your ProperSave save can't be imported: every slot is full.", SlotMenu.status);
@@ -270,19 +255,13 @@ public class SaveSlotsLobbyTests
         panel.SetDisplayData(new GameEndReportPanelController.DisplayData { runReport = new RunReport { gameEnding = RoR2Content.GameEndings.MainEnding } });
         Assert.False(LoadButton(panel).gameObject.activeSelf);
 
-        var plugins = Chainloader.PluginInfos.ToList();
-        try
+        using (TestHost.KeepPluginInfos())
         {
             Chainloader.Start(typeof(RespawnButtonPlugin));
             RoR2World.ToLobby(false);
             RoR2World.StartRun();
             Run.instance.BeginGameOver(RoR2Content.GameEndings.StandardLoss);
             Assert.Null(LoadButton(Scenes.Find<GameEndReportPanelController>("GameEndReportPanel")));
-        }
-        finally
-        {
-            Chainloader.PluginInfos.Clear();
-            foreach (var kv in plugins) Chainloader.PluginInfos[kv.Key] = kv.Value;
         }
     }
 }

@@ -33,9 +33,7 @@ public class SaveSlotsRunTests
         RoR2World.StartRun();
         Assert.True(SlotStore.Exists(0));
         Assert.Empty(Directory.GetFiles(ProperSaveFolder));
-        var header = new SaveFileHeader();
-        header.FillFromCurrentRun();
-        using (var w = new BinaryWriter(File.Create(Path.Combine(ProperSaveFolder, "save_lobby.sav")))) header.Write(w, true);
+        Scenes.WriteProperSave("save_lobby");
         Run.instance.BeginGameOver(RoR2Content.GameEndings.StandardLoss);
         Assert.Single(Directory.GetFiles(ProperSaveFolder));
     }

@@ -1,6 +1,8 @@
 // The stage objects the SaveSlots tests put in their scenes, as the game's scenes hold them.
 using System;
+using System.IO;
 using System.Linq;
+using ProperSave;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -86,6 +88,21 @@ public static class Scenes
         bool loaded = SaveSlots.SaveSlotsPlugin.LoadSlot(slot);
         TestHost.Seconds(3.5f);
         return loaded;
+    }
+
+    public static string ProperSaveFile(string name) => Path.Combine(Application.persistentDataPath, "ProperSave", "Saves", name + ".sav");
+
+    // A ProperSave save of the run being played, made before SaveSlots was installed.
+    public static void WriteProperSave(string name, string userId = null)
+    {
+        var header = new SaveFileHeader();
+        header.FillFromCurrentRun();
+        if (userId != null) header.Users[0].UserId = userId;
+        var body = new SaveFile();
+        body.FillFromCurrentRun();
+        using var w = new BinaryWriter(File.Create(ProperSaveFile(name)));
+        header.Write(w, true);
+        body.Write(w, false);
     }
 
     public static void Go(string scene)

@@ -1,7 +1,9 @@
 // What every test shares: one game folder for the run, the log the stand-ins print, and frames.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
+using BepInEx.Bootstrap;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +28,23 @@ public static class TestHost
     public static string Log => output.ToString();
 
     public static void ClearLog() => output.GetStringBuilder().Clear();
+
+    // For a game start inside a test: the loader's plug-in list is given back on Dispose, since
+    // other tests read it.
+    public static IDisposable KeepPluginInfos()
+    {
+        var kept = Chainloader.PluginInfos.ToList();
+        return new Undo(() =>
+        {
+            Chainloader.PluginInfos.Clear();
+            foreach (var kv in kept) Chainloader.PluginInfos[kv.Key] = kv.Value;
+        });
+    }
+
+    public sealed class Undo(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
 
     public static void Seconds(float seconds)
     {
