@@ -106,7 +106,11 @@ public static class RoR2World
     public static void ToLobby(bool clean = true)
     {
         Boot();
-        if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject);
+        if (Run.instance)
+        {
+            NetworkSession.instance.EndRun();
+            Host.Frame();
+        }
         if (!clean)
         {
             NetworkManager.singleton.ServerChangeScene("lobby");

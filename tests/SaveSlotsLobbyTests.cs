@@ -35,6 +35,13 @@ public class SaveSlotsLobbyTests
 
     private static MPButton[] Buttons(int slot) => Row(slot).GetComponentsInChildren<MPButton>();
 
+    // The menu's status line as it reads once frames have passed.
+    private static string StatusLine()
+    {
+        TestHost.Seconds(0.04f);
+        return Scenes.Find<SimpleDialogBox>("SimpleDialogBox").descriptionLabel.text;
+    }
+
     private static void Reopen()
     {
         SlotMenu.Close();
@@ -51,7 +58,7 @@ public class SaveSlotsLobbyTests
         RoR2World.ToLobby(false);
 
         SlotMenu.Open();
-        Assert.Equal("Imported your ProperSave save into slot 2.", SlotMenu.status);
+        Assert.Equal("Imported your ProperSave save into slot 2.", StatusLine());
         var info = SlotStore.Read(1, true);
         Assert.Equal(("goolake", 2, "ProperSave save", "Player 1 (Commando)", "CommandoBody"), (info.scene, info.stage, info.kindLabel, info.players.Single(), info.hostBody));
         Assert.Null(info.checkpoint);
@@ -69,7 +76,7 @@ public class SaveSlotsLobbyTests
         Scenes.WriteProperSave("save_b", "someone else");
         RoR2World.ToLobby(false);
         SlotMenu.Open();
-        Assert.Equal("Imported your ProperSave save into slot 2.", SlotMenu.status);
+        Assert.Equal("Imported your ProperSave save into slot 2.", StatusLine());
         Reopen();
         Assert.Null(SlotMenu.status);
 
@@ -80,7 +87,7 @@ public class SaveSlotsLobbyTests
         File.SetLastWriteTime(Scenes.ProperSaveFile("save_b"), DateTime.Now.AddHours(2));
         for (int i = 3; i < 6; i++) File.Copy(SlotStore.PathFor(0), SlotStore.PathFor(i));
         Reopen();
-        Assert.StartsWith("Your ProperSave save can't be imported: every slot is full.", SlotMenu.status);
+        Assert.StartsWith("Your ProperSave save can't be imported: every slot is full.", StatusLine());
         Assert.Equal(2, File.ReadAllLines(Path.Combine(SaveSlotsPlugin.Folder, "propersave_imported.txt")).Length);
     }
 
@@ -91,6 +98,8 @@ public class SaveSlotsLobbyTests
         RoR2World.ToLobby(false);
         File.WriteAllText(SlotStore.PathFor(1), "broken");
         SlotMenu.Open();
+        TestHost.Seconds(0.04f);
+        Assert.Equal("Save Slots", Scenes.Find<SimpleDialogBox>("SimpleDialogBox").headerLabel.text);
 
         Assert.Contains("Stage 1", Labels(1)[0]);
         Assert.Contains("Titanic Plains", Labels(1)[0]);
@@ -160,7 +169,7 @@ public class SaveSlotsLobbyTests
         try
         {
             SlotMenu.Open();
-            Assert.Equal("Only the host can load or choose save slots.", SlotMenu.status);
+            Assert.Equal("Only the host can load or choose save slots.", StatusLine());
             Assert.All(Enumerable.Range(1, 6).SelectMany(Buttons), b => Assert.False(b.interactable));
         }
         finally { PlatformSystems.lobbyManager = null; }
@@ -243,6 +252,8 @@ public class SaveSlotsLobbyTests
         TestHost.Seconds(1f);
         Assert.Equal("goolake", Stage.instance.sceneDef.cachedName);
         Assert.Contains("Loaded slot 1: Stage start.", TestHost.Log);
+        Scenes.Go("moon2");
+        Assert.Equal(new[] { "Ann (Commando)" }, SlotStore.Read(0, false).players);
     }
 
     // The button is hidden again after a win, and not added at all with RespawnButton installed.

@@ -210,7 +210,8 @@ public class SaveSlotsRunTests
         PlatformSystems.lobbyManager = null;
         RoR2World.StartRun();
         Assert.Equal("A run is already in progress.", SaveSlotsPlugin.CanLoad(0));
-        Object.DestroyImmediate(Run.instance.gameObject);
+        NetworkSession.instance.EndRun();
+        Host.Frame();
         Assert.Equal("Load from the character select screen.", SaveSlotsPlugin.CanLoad(0));
 
         RoR2World.ToLobby(false);

@@ -18,10 +18,12 @@ namespace RoR2.UI
         public string hoverToken = string.Empty;
     }
 
-    // Shows its token's string in the label it sits on (or under).
+    // Shows its token's string, formatted with its arguments, in the label it sits on (or under);
+    // one never given a token leaves the label's text alone.
     public class LanguageTextMeshController : MonoBehaviour
     {
-        [SerializeField] private string _token = string.Empty;
+        [SerializeField] private string _token;
+        private object[] _formatArgs = new object[0];
 
         public string token
         {
@@ -29,12 +31,18 @@ namespace RoR2.UI
             set { _token = value; Apply(); }
         }
 
+        public object[] formatArgs
+        {
+            get => _formatArgs;
+            set { _formatArgs = value ?? new object[0]; Apply(); }
+        }
+
         private void Start() => Apply();
 
         private void Apply()
         {
             var label = GetComponentInChildren<TMP_Text>(true);
-            if (label) label.text = Language.GetString(_token);
+            if (label && _token != null) label.text = Language.GetStringFormatted(_token, _formatArgs);
         }
     }
 
@@ -82,7 +90,12 @@ namespace RoR2.UI
 
         public TokenParamsPair headerToken
         {
-            set => headerLabel.text = Language.GetStringFormatted(value.token, value.formatParams ?? new object[0]);
+            set
+            {
+                var controller = headerLabel.GetComponent<LanguageTextMeshController>();
+                controller.formatArgs = value.formatParams;
+                controller.token = value.token;
+            }
         }
 
         // The dialog: a panel with the header, the description and a row of buttons.

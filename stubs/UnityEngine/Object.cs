@@ -485,8 +485,13 @@ namespace UnityEngine
                 Step(co);
                 if (co.done) coroutines.Remove(co);
             }
-            foreach (var obj in pendingDestroy.ToList()) DestroyNow(obj);
-            pendingDestroy.Clear();
+            // A Destroy asked for during this pass (an OnDestroy's) is carried out in it too.
+            while (pendingDestroy.Count > 0)
+            {
+                var batch = pendingDestroy.ToList();
+                pendingDestroy.Clear();
+                foreach (var obj in batch) DestroyNow(obj);
+            }
         }
     }
 }
