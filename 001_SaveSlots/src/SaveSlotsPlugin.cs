@@ -24,6 +24,8 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
+
 namespace SaveSlots
 {
     /// <summary>

@@ -1,6 +1,7 @@
 // Stand-in for the RoR2 game's run flow: the lobby, the run and its stages, players and their
-// masters, the network session and scene changes, chat and the console. GameHost is the host's
-// part: booting the game and the objects each scene holds.
+// masters, the network session and scene changes, chat, and the console with the game's attribute
+// search (HG.Reflection). GameHost is the host's part: booting the game and the objects each
+// scene holds.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -411,7 +412,7 @@ namespace RoR2
     public enum ConVarFlags { None = 0 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public class ConCommandAttribute : Attribute
+    public class ConCommandAttribute : HG.Reflection.SearchableAttribute
     {
         public string commandName;
         public ConVarFlags flags;
@@ -456,11 +457,10 @@ namespace RoR2
         private static Dictionary<string, MethodInfo> FindCommands()
         {
             var found = new Dictionary<string, MethodInfo>();
-            var game = typeof(Console).Assembly.GetName().Name;
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                // The game's own assembly and the mods built against it.
-                if (assembly != typeof(Console).Assembly && assembly.GetReferencedAssemblies().All(a => a.Name != game)) continue;
+                // The game's own assembly and the mods that opt in to the attribute search.
+                if (assembly != typeof(Console).Assembly && assembly.GetCustomAttribute<HG.Reflection.SearchableAttribute.OptInAttribute>() == null) continue;
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
@@ -471,6 +471,17 @@ namespace RoR2
             }
             return found;
         }
+    }
+}
+
+namespace HG.Reflection
+{
+    // The game's attribute search: attributes derived from this one are found in the game's own
+    // assembly and in the assemblies that carry OptIn.
+    public class SearchableAttribute : Attribute
+    {
+        [AttributeUsage(AttributeTargets.Assembly)]
+        public class OptInAttribute : Attribute { }
     }
 }
 
