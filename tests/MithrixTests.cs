@@ -66,7 +66,7 @@ public class MithrixTests
 
     private static DamageInfo Hit(CharacterBody body, float damage, DamageType type = DamageType.BypassArmor)
     {
-        var info = new DamageInfo { damage = damage, damageType = type, position = body.corePosition };
+        var info = new DamageInfo { damage = damage, damageType = new DamageTypeCombo { damageType = type } };
         body.healthComponent.TakeDamageProcess(info);
         return info;
     }

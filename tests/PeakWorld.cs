@@ -84,7 +84,7 @@ internal static class PeakWorld
     {
         Host.Frame();
         var content = Traverse.Create(List).Field<RectTransform>("content").Value;
-        return Enumerable.Range(0, content.childCount).Select(i => content.GetChild(i).GetComponentsInChildren<Button>()).ToArray();
+        return content.Cast<Transform>().Select(row => row.GetComponentsInChildren<Button>()).ToArray();
     }
 
     public static string[] Texts(Component c) => c.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();

@@ -35,7 +35,7 @@ public static class RoR2World
         CommandoBody.GetComponent<CharacterBody>().portraitIcon = new Texture { name = "texCommandoIcon" };
         SeekerBody = Body("SeekerBody", TeamIndex.Player);
         SeekerBody.AddComponent<InputBankTest>();
-        SeekerBody.AddComponent<EntityStateMachine>().customName = "Weapon";
+        SeekerBody.AddComponent<EntityStateMachine>();
         UnseenHandSkill = new SkillDef { skillNameToken = "SEEKER_SECONDARY_NAME", baseRechargeInterval = 6f };
         SeekerBody.AddComponent<GenericSkill>().skillFamily = new SkillFamily { variants = new[] { new SkillFamily.Variant { skillDef = UnseenHandSkill } } };
         BrotherArmor = new BuffDef { name = "bdBrotherArmor" };

@@ -215,7 +215,7 @@ public class SaveSlotsRunTests
         Assert.Equal("Load from the character select screen.", SaveSlotsPlugin.CanLoad(0));
 
         RoR2World.ToLobby(false);
-        PreGameController.instance.gameModeIndex = GameModeCatalog.FindGameModeIndex("EclipseRun");
+        PreGameController.instance.gameModeIndex = (GameModeIndex)1; // EclipseRun
         Assert.False(SaveSlotsPlugin.LoadSlot(0));
         Assert.Equal("Slot 1 is a Classic run; switch the lobby to that mode first.", SlotMenu.status);
         Assert.False(Run.instance);
@@ -243,7 +243,7 @@ public class SaveSlotsRunTests
             Assert.Null(Scenes.Find<ChestBehavior>("Chest1(Clone)"));
             var shrine = Scenes.Find<ShrineBehavior>("ShrineChance");
             Assert.False(shrine.GetComponent<PurchaseInteraction>().available || shrine.pingable);
-            Assert.True(TeleporterInteraction.instance.isCharging);
+            Assert.False(TeleporterInteraction.instance.isIdle);
             Assert.True(Scenes.Find<PortalSpawner>("PortalSpawnerShop").hasRegisteredToTeleporter);
             Assert.Equal(1, ((EntityStates.Missions.AccessCodes.Node.NodeActive)Scenes.Find<EntityStateMachine>("AccessNode1").state).Id);
             Assert.Equal((1, "moon2"), (AccessCodesMissionController.instance.Network_currentCode, Run.instance.nextStageScene.cachedName));

@@ -55,12 +55,10 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -93,8 +91,7 @@ namespace BepInEx.Bootstrap
             var pending = plugins.ToDictionary(t => t.GetCustomAttribute<BepInPlugin>().GUID);
             while (pending.Count > 0)
             {
-                var next = pending.Values.FirstOrDefault(t => Dependencies(t).All(d => !pending.ContainsKey(d.DependencyGUID)))
-                    ?? pending.Values.First();
+                var next = pending.Values.First(t => Dependencies(t).All(d => !pending.ContainsKey(d.DependencyGUID)));
                 var metadata = next.GetCustomAttribute<BepInPlugin>();
                 pending.Remove(metadata.GUID);
                 var missing = Dependencies(next).Where(d => d.Flags.HasFlag(BepInDependency.DependencyFlags.HardDependency)
@@ -140,7 +137,7 @@ namespace BepInEx.Configuration
     {
         internal string section, key, description;
         internal object defaultValue;
-        internal abstract object BoxedValue { get; set; }
+        internal abstract object BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -156,7 +153,7 @@ namespace BepInEx.Configuration
             set { this.value = value; file.Save(); }
         }
 
-        internal override object BoxedValue { get => value; set => this.value = (T)value; }
+        internal override object BoxedValue => value;
     }
 
     // A plug-in's settings file: [Section] headers and "Key = value" lines, with comments.
@@ -185,12 +182,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
-            var value = defaultValue;
-            if (saved.TryGetValue((section, key), out var text))
-            {
-                try { value = (T)Parse(text, typeof(T)); }
-                catch (Exception) { }
-            }
+            var value = saved.TryGetValue((section, key), out var text) ? (T)Parse(text, typeof(T)) : defaultValue;
             var entry = new ConfigEntry<T>(this, value) { section = section, key = key, description = description, defaultValue = defaultValue };
             entries.Add(entry);
             Save();

@@ -154,11 +154,7 @@ namespace Portningsbolaget
     {
         public string key = string.Empty;
 
-        private void OnEnable() => Apply();
-
-        private void Start() => Apply();
-
-        private void Apply()
+        private void OnEnable()
         {
             var text = GetComponentInChildren<TMP_Text>();
             if (text) text.text = key;
@@ -215,11 +211,8 @@ namespace Steamworks
     [Flags]
     public enum EFriendFlags
     {
-        k_EFriendFlagNone = 0,
         k_EFriendFlagBlocked = 1,
-        k_EFriendFlagFriendshipRequested = 2,
         k_EFriendFlagImmediate = 4,
-        k_EFriendFlagAll = 0xFFFF,
     }
 
     public struct CSteamID

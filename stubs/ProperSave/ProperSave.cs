@@ -216,7 +216,6 @@ namespace ProperSave
                 writer.Write((int)ms.Length);
                 writer.Write(ms.ToArray());
             }
-            ObjectBuffer.Clear();
         }
 
         internal static T Read<T>(BinaryReader reader, Func<BinaryReader, T> read)
@@ -405,11 +404,9 @@ namespace ProperSave.SaveData
 
 namespace ProperSave.Utils
 {
-    // Objects held while a save is written or read; emptied after each part.
+    // ProperSave's objects held while a save is written or read; this stand-in's saves hold none.
     public static class ObjectBuffer
     {
-        private static readonly List<object> objects = new List<object>();
-
-        public static void Clear() => objects.Clear();
+        public static void Clear() { }
     }
 }

@@ -41,7 +41,7 @@ namespace RoR2.ContentManagement
 
 namespace RoR2
 {
-    public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission, Lobby }
+    public enum SceneType { Menu, Stage, Cutscene, Intermission, Lobby }
 
     public class SceneDef : ScriptableObject
     {
@@ -82,15 +82,13 @@ namespace RoR2
         internal static readonly List<SurvivorDef> defs = new List<SurvivorDef>();
         public static IEnumerable<SurvivorDef> allSurvivorDefs => defs;
         public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => index >= 0 && (int)index < defs.Count ? defs[(int)index] : null;
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject body) => body ? defs.FirstOrDefault(d => d.bodyPrefab && d.bodyPrefab.name == Clean(body.name)) : null;
+        public static SurvivorDef FindSurvivorDefFromBody(GameObject body) => body ? defs.FirstOrDefault(d => d.bodyPrefab && d.bodyPrefab.name == body.name) : null;
 
         public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex index)
         {
             var def = FindSurvivorDefFromBody(BodyCatalog.GetBodyPrefab(index));
             return def ? def.survivorIndex : SurvivorIndex.None;
         }
-
-        private static string Clean(string name) => name.Replace("(Clone)", string.Empty);
     }
 
     public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard }
@@ -114,7 +112,6 @@ namespace RoR2
         internal static readonly List<Run> prefabs = new List<Run>();
         public static Run GetGameModePrefabComponent(GameModeIndex index) => index >= 0 && (int)index < prefabs.Count ? prefabs[(int)index] : null;
         public static string GetGameModeName(GameModeIndex index) => GetGameModePrefabComponent(index)?.gameObject.name;
-        public static GameModeIndex FindGameModeIndex(string name) => (GameModeIndex)prefabs.FindIndex(p => p.gameObject.name == name);
     }
 
     public class ItemDef : ScriptableObject { }

@@ -11,7 +11,7 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum TeamIndex { None = -1, Neutral, Player, Monster }
+    public enum TeamIndex { Player = 1, Monster }
 
     public class TeamComponent : MonoBehaviour
     {
@@ -100,8 +100,6 @@ namespace RoR2
         public float damage;
         public DamageTypeCombo damageType;
         public bool rejected;
-        public GameObject attacker;
-        public Vector3 position;
     }
 
     [Flags]
@@ -115,7 +113,6 @@ namespace RoR2
     public struct DamageTypeCombo
     {
         public DamageType damageType;
-        public static implicit operator DamageTypeCombo(DamageType t) => new DamageTypeCombo { damageType = t };
     }
 
     public class HealthComponent : MonoBehaviour
@@ -136,9 +133,6 @@ namespace RoR2
             health = fullHealth;
             shield = fullShield;
         }
-
-        // Adaptive armor wears off at 40 a second.
-        private void FixedUpdate() => adaptiveArmorValue = Mathf.Max(0f, adaptiveArmorValue - 40f * Time.fixedDeltaTime);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TakeDamageProcess(DamageInfo damageInfo)

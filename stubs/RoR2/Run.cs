@@ -59,7 +59,7 @@ namespace RoR2
 
         public GameModeIndex gameModeIndex = GameModeIndex.Invalid;
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
-        public Xoroshiro128Plus runRNG, nextStageRng, stageRngGenerator, stageRng, loopRngGenerator, rerollStageRng;
+        public Xoroshiro128Plus runRNG, nextStageRng, stageRngGenerator, loopRngGenerator, rerollStageRng;
         public SceneDef nextStageScene;
         public int stageClearCount;
         public bool isGameOverServer;
@@ -116,7 +116,7 @@ namespace RoR2
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void GenerateStageRNG() => stageRng = new Xoroshiro128Plus(stageRngGenerator.nextUlong);
+        public void GenerateStageRNG() => _ = stageRngGenerator.nextUlong;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AdvanceStage(SceneDef nextScene)
@@ -401,8 +401,7 @@ namespace RoR2
         public class SimpleChatMessage : ChatMessageBase
         {
             public string baseToken;
-            public string[] paramTokens;
-            public override string ConstructChatString() => Language.GetStringFormatted(baseToken, paramTokens ?? new object[0]);
+            public override string ConstructChatString() => Language.GetString(baseToken);
         }
 
         public static void SendBroadcastChat(ChatMessageBase message) => System.Console.WriteLine("[Chat] " + message.ConstructChatString());
@@ -422,10 +421,6 @@ namespace RoR2
     public struct ConCommandArgs
     {
         public List<string> userArgs;
-        public string commandName;
-        public NetworkUser sender;
-
-        public int Count => userArgs.Count;
 
         public int? TryGetArgInt(int index) =>
             index < userArgs.Count && int.TryParse(userArgs[index], out var value) ? value : (int?)null;
@@ -449,7 +444,7 @@ namespace RoR2
                 Debug.Log("Command \"" + words[0] + "\" not found.");
                 return;
             }
-            var args = new ConCommandArgs { commandName = words[0], sender = sender, userArgs = words.Skip(1).ToList() };
+            var args = new ConCommandArgs { userArgs = words.Skip(1).ToList() };
             try { method.Invoke(null, new object[] { args }); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }

@@ -15,14 +15,11 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public GameObject gameObject => outer.gameObject;
-        public Transform transform => outer.transform;
         public bool isAuthority => NetworkServer.active;
         public CharacterBody characterBody => outer.GetComponent<CharacterBody>();
         public InputBankTest inputBank => outer.GetComponent<InputBankTest>();
 
         public virtual void OnEnter() { }
-        public virtual void OnExit() { }
         public virtual void FixedUpdate() { }
         public virtual void Update() { }
     }
@@ -71,7 +68,6 @@ namespace RoR2
 {
     public class EntityStateMachine : MonoBehaviour
     {
-        public string customName = string.Empty;
         [NonSerialized] public EntityState state;
 
         public void SetNextState(EntityState newNextState) => SetState(newNextState);
@@ -79,7 +75,6 @@ namespace RoR2
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetState(EntityState newState)
         {
-            state?.OnExit();
             state = newState;
             newState.outer = this;
             newState.OnEnter();
@@ -168,11 +163,9 @@ namespace RoR2
         public int shrineBonusStacks;
         public bool shouldAttemptToSpawnShopPortal, shouldAttemptToSpawnGoldshoresPortal, shouldAttemptToSpawnMSPortal, shouldAttemptToSpawnHiddenRealmsPortal;
         public bool showAccessCodesIndicator;
-        [NonSerialized] public readonly List<PortalSpawner> portals = new List<PortalSpawner>();
         [NonSerialized] private EntityStateMachine mainStateMachine;
 
         public bool isIdle => mainStateMachine.state is IdleState;
-        public bool isCharging => mainStateMachine.state is ChargingState;
 
         private void Awake()
         {
@@ -199,10 +192,7 @@ namespace RoR2
             if (bossGroup) bossGroup.bonusRewardCount++;
         }
 
-        public void TryAddingPortal(PortalSpawner portalSpawner)
-        {
-            if (!portals.Contains(portalSpawner)) portals.Add(portalSpawner);
-        }
+        public void TryAddingPortal(PortalSpawner portalSpawner) { }
 
         public class BaseTeleporterState : EntityState
         {

@@ -56,17 +56,9 @@ namespace RoR2.UI
 
     public class TooltipProvider : MonoBehaviour
     {
-        public string titleToken = string.Empty, overrideBodyText = string.Empty;
-        public Color titleColor;
-        public bool disableBodyRichText;
+        public string overrideBodyText = string.Empty;
 
-        public void SetContent(TooltipContent content)
-        {
-            titleToken = content.titleToken;
-            overrideBodyText = content.overrideBodyText;
-            titleColor = content.titleColor;
-            disableBodyRichText = content.disableBodyRichText;
-        }
+        public void SetContent(TooltipContent content) => overrideBodyText = content.overrideBodyText;
     }
 
     public class SimpleDialogBox : MonoBehaviour
@@ -152,7 +144,6 @@ namespace RoR2.UI
         }
 
         public HGButton continueButton;
-        public DisplayData displayData;
 
         internal static GameEndReportPanelController Create()
         {
@@ -172,6 +163,6 @@ namespace RoR2.UI
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetDisplayData(DisplayData newDisplayData) => displayData = newDisplayData;
+        public void SetDisplayData(DisplayData newDisplayData) { }
     }
 }

@@ -25,7 +25,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, unscaledTime, deltaTime = 0.02f, fixedDeltaTime = 0.02f;
+        public static float time, unscaledTime, fixedDeltaTime = 0.02f;
         public static int frameCount;
     }
 
@@ -33,7 +33,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
         public static void LogException(Exception e) => Console.WriteLine(e);
     }
 
@@ -51,14 +50,11 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public class Texture : Object { }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
@@ -164,7 +160,7 @@ namespace UnityEngine.Networking
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager singleton;
-        public virtual void ServerChangeScene(string newSceneName) => SceneManager.LoadScene(newSceneName);
+        public virtual void ServerChangeScene(string newSceneName) { }
     }
 }
 

@@ -38,8 +38,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => id;
 
-        public override string ToString() => name;
-
         public static void Destroy(Object obj)
         {
             if (obj && !World.pendingDestroy.Contains(obj)) World.pendingDestroy.Add(obj);
@@ -80,8 +78,6 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Component> components = new List<Component>();
         [NonSerialized] internal bool active = true;
         [NonSerialized] internal Scene sceneField;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components) : this(name, SceneManager.GetActiveScene(), components) { }
 
@@ -154,8 +150,6 @@ namespace UnityEngine
         public Transform transform => owner.transform;
         public override string name { get => owner.name; set => owner.name = value; }
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
@@ -170,8 +164,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => World.StartCoroutine(this, routine);
-
-        public void StopAllCoroutines() => World.coroutines.RemoveAll(c => c.owner == this);
     }
 
     public class Transform : Component, IEnumerable
@@ -182,10 +174,8 @@ namespace UnityEngine
         [NonSerialized] internal Transform parentField;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
 
-        public Transform parent { get => parentField; set => SetParent(value, true); }
+        public Transform parent => parentField;
         public Transform root => parentField == null ? this : parentField.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 position
         {
@@ -241,11 +231,10 @@ namespace UnityEngine
 
     public sealed class Coroutine
     {
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal MonoBehaviour owner;
         internal float resumeAt;
         internal int steppedFrame;
-        internal Coroutine waitingOn;
         internal bool done;
     }
 
@@ -406,8 +395,7 @@ namespace UnityEngine
         {
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
             if (typeof(Delegate).IsAssignableFrom(t) || t.IsInterface) return false;
-            if (t.IsArray) return Serializable(t.GetElementType());
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
+            if (t.IsArray || typeof(IList).IsAssignableFrom(t)) return false;
             return t.IsValueType || t.IsSerializable || typeof(Events.UnityEventBase).IsAssignableFrom(t);
         }
 
@@ -418,18 +406,6 @@ namespace UnityEngine
             var t = value.GetType();
             if (t.IsPrimitive || t.IsEnum || value is string) return value;
             if (value is Events.UnityEventBase) return Activator.CreateInstance(t);
-            if (value is Array array)
-            {
-                var copy = Array.CreateInstance(t.GetElementType(), array.Length);
-                for (int i = 0; i < array.Length; i++) copy.SetValue(CopyValue(array.GetValue(i), map), i);
-                return copy;
-            }
-            if (value is IList list)
-            {
-                var copy = (IList)Activator.CreateInstance(t);
-                foreach (var item in list) copy.Add(CopyValue(item, map));
-                return copy;
-            }
             var result = t.IsValueType || t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                 ? Activator.CreateInstance(t, true) : System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t);
             CopyFields(value, result, t, map);
@@ -438,8 +414,7 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { owner = owner };
-            co.stack.Push(routine);
+            var co = new Coroutine { owner = owner, routine = routine };
             Step(co);
             if (!co.done) coroutines.Add(co);
             return co;
@@ -448,27 +423,13 @@ namespace UnityEngine
         private static void Step(Coroutine co)
         {
             co.steppedFrame = Time.frameCount;
-            while (co.stack.Count > 0)
-            {
-                var top = co.stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); co.stack.Clear(); break; }
-                if (!more) { co.stack.Pop(); continue; }
-                switch (top.Current)
-                {
-                    case WaitForSeconds w: co.resumeAt = Time.time + w.seconds; return;
-                    case IEnumerator nested: co.stack.Push(nested); continue;
-                    case Coroutine other: co.waitingOn = other; return;
-                    default: return;
-                }
-            }
-            co.done = true;
+            try { co.done = !co.routine.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); co.done = true; }
+            if (!co.done && co.routine.Current is WaitForSeconds w) co.resumeAt = Time.time + w.seconds;
         }
 
         internal static void Frame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Time.frameCount++;
@@ -480,8 +441,7 @@ namespace UnityEngine
             foreach (var co in coroutines.ToList())
             {
                 if (!co.owner || !co.owner.gameObject.activeInHierarchy) { co.done = true; coroutines.Remove(co); continue; }
-                if (co.steppedFrame == Time.frameCount || Time.time < co.resumeAt || co.waitingOn != null && !co.waitingOn.done) continue;
-                co.waitingOn = null;
+                if (co.steppedFrame == Time.frameCount || Time.time < co.resumeAt) continue;
                 Step(co);
                 if (co.done) coroutines.Remove(co);
             }

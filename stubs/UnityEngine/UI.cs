@@ -107,14 +107,14 @@ namespace UnityEngine.UI
 
     public sealed class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { PreferredSize = 2 }
 
-        public FitMode horizontalFit, verticalFit;
+        public FitMode verticalFit;
     }
 
     public sealed class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
 
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution;
@@ -129,9 +129,9 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    public enum TextAlignmentOptions { TopLeft, Top, Left, MidlineLeft, Center, Midline, Right }
+    public enum TextAlignmentOptions { MidlineLeft, Center }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextOverflowModes { Ellipsis = 1 }
 
     public enum TextWrappingModes { NoWrap, Normal }
 
