@@ -306,7 +306,7 @@ public class SeekerTests
     }
 
     [Fact]
-    public void M6_PalmBlast_ScaledToRange_ClientCopySizedOnce()
+    public void M6_PalmBlast_ScaledToRange_ClientCopySized()
     {
         var owner = UnityEngine.Object.Instantiate(RoR2World.SeekerBody).GetComponent<CharacterBody>();
         owner.AddTimedBuff(DLC2Content.Buffs.ChakraBuff, 10f);

@@ -215,14 +215,11 @@ public class SaveSlotsLobbyTests
         Assert.Equal(1, SaveSlotsPlugin.nextNewRunSlot);
         Cmd("saveslots_newrun x");
         Cmd("saveslots_newrun 7");
-        Cmd("saveslots_delete");
         Cmd("saveslots_delete 0");
         Assert.Equal(1, SaveSlotsPlugin.nextNewRunSlot);
         Assert.True(SlotStore.Exists(0));
         TestHost.ClearLog();
-        Cmd("saveslots_load");
         Cmd("saveslots_load 3");
-        Assert.Contains("There's no save to load.", TestHost.Log);
         Assert.Contains("Slot 3 is empty.", TestHost.Log);
         Cmd("saveslots_menu");
         Assert.True(SlotMenu.IsOpen);

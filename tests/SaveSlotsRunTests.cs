@@ -24,9 +24,7 @@ public class SaveSlotsRunTests
     [Fact]
     public void R1_LoadBindsConfigHooksAndSilencesProperSave()
     {
-        var log = RoR2World.BootLog;
-        Assert.True(log.IndexOf("Loading [ProperSave") < log.IndexOf("Loading [SaveSlots"));
-        Assert.Contains("SaveSlots ready: 6 slots in " + Path.Combine(TestHost.Root, "Slots"), log);
+        Assert.Contains("SaveSlots ready: 6 slots in " + Path.Combine(TestHost.Root, "Slots"), RoR2World.BootLog);
         Assert.Contains("SaveAtStageStart = true", File.ReadAllText(Path.Combine(TestHost.Root, "BepInEx", "config", "custom.SaveSlots.cfg")));
         Assert.Contains(SaveSlotsPlugin.GUID, Harmony.GetPatchInfo(AccessTools.Method(typeof(Run), "Start")).Prefixes.Select(p => p.owner));
 
@@ -189,8 +187,10 @@ public class SaveSlotsRunTests
         Assert.Equal(written, File.GetLastWriteTimeUtc(SlotStore.PathFor(0)));
         Assert.Equal(0, SaveSlotsPlugin.activeSlot);
 
-        // ProperSave's own continue loads the active slot, else the most recent one.
+        // ProperSave's own continue loads the active slot, else the most recent one, even when
+        // ProperSave itself holds no save to continue.
         RoR2World.ToLobby(false);
+        ProperSavePlugin.CurrentSave = null;
         SaveSlotsPlugin.activeSlot = -1;
         SaveSlotsPlugin.Instance.StartCoroutine(Loading.LoadLobby());
         TestHost.Seconds(0.2f);

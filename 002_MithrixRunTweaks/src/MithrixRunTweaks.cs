@@ -415,69 +415,70 @@ namespace MithrixRunTweaks
         // --- uncapped adaptive armor + soft damage cap ---
 
         // Harmony keeps one __state per patch class, so the cap's patches have a class of their own.
-        static class Cap {
-        struct CapHit
+        static class Cap
         {
-            public float hp;
-            public float adaptive;
-        }
-
-        static void CapPrefix(HealthComponent __instance, DamageInfo damageInfo, out CapHit __state)
-        {
-            __state = new CapHit { hp = -1f, adaptive = 0f };
-            try
+            struct CapHit
             {
-                // Rejected hits are ignored.
-                if (!NetworkServer.active || damageInfo == null || damageInfo.rejected) return;
-                if (!__instance || !__instance.alive) return;
-                CharacterBody body = __instance.body;
-                if (!IsMithrix(body)) return;
+                public float hp;
+                public float adaptive;
+            }
 
-                __state.hp = __instance.health + __instance.shield + __instance.barrier;
-                __state.adaptive = __instance.adaptiveArmorValue;
-
-                // The pool and adaptive armor are recorded before this return, so adaptive armor
-                // still works with the soft cap off.
-                if (!softCap.Value || damageInfo.damage <= 0f) return;
-                // the cap is on what the hit would do after armor
-                float factor = 1f;
-                if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0)
+            static void CapPrefix(HealthComponent __instance, DamageInfo damageInfo, out CapHit __state)
+            {
+                __state = new CapHit { hp = -1f, adaptive = 0f };
+                try
                 {
-                    float armor = body.armor + __instance.adaptiveArmorValue;
-                    // This is the armor multiplier: 100/(100+armor) for positive armor and 2 -
-                    // 100/(100-armor) for negative. Armor 100 gives 0.5; armor -100 gives 1.5.
-                    factor = armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
+                    // Rejected hits are ignored.
+                    if (!NetworkServer.active || damageInfo == null || damageInfo.rejected) return;
+                    if (!__instance || !__instance.alive) return;
+                    CharacterBody body = __instance.body;
+                    if (!IsMithrix(body)) return;
+
+                    __state.hp = __instance.health + __instance.shield + __instance.barrier;
+                    __state.adaptive = __instance.adaptiveArmorValue;
+
+                    // The pool and adaptive armor are recorded before this return, so adaptive armor
+                    // still works with the soft cap off.
+                    if (!softCap.Value || damageInfo.damage <= 0f) return;
+                    // the cap is on what the hit would do after armor
+                    float factor = 1f;
+                    if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0)
+                    {
+                        float armor = body.armor + __instance.adaptiveArmorValue;
+                        // This is the armor multiplier: 100/(100+armor) for positive armor and 2 -
+                        // 100/(100-armor) for negative. Armor 100 gives 0.5; armor -100 gives 1.5.
+                        factor = armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
+                    }
+                    float afterArmor = damageInfo.damage * factor;
+                    float cap = __instance.fullCombinedHealth * Mathf.Max(0f, capPercent.Value) / 100f;
+                    if (cap > 0f && afterArmor > cap && factor > 0f)
+                        damageInfo.damage = (cap + (afterArmor - cap) * Mathf.Clamp01(excessMult.Value)) / factor;
                 }
-                float afterArmor = damageInfo.damage * factor;
-                float cap = __instance.fullCombinedHealth * Mathf.Max(0f, capPercent.Value) / 100f;
-                if (cap > 0f && afterArmor > cap && factor > 0f)
-                    damageInfo.damage = (cap + (afterArmor - cap) * Mathf.Clamp01(excessMult.Value)) / factor;
+                catch { }
             }
-            catch { }
-        }
 
-        static void CapPostfix(HealthComponent __instance, CapHit __state)
-        {
-            // An hp of -1 means the prefix skipped this hit.
-            if (__state.hp < 0f || !__instance) return;
-            try
+            static void CapPostfix(HealthComponent __instance, CapHit __state)
             {
-                CharacterBody body = __instance.body;
-                if (!adaptiveEnabled.Value || !body || !body.inventory
-                    || !RoR2Content.Items.AdaptiveArmor || __instance.fullCombinedHealth <= 0f)
-                    return;
-                int stacks = body.inventory.GetItemCountEffective(RoR2Content.Items.AdaptiveArmor);
-                if (stacks <= 0) return;
+                // An hp of -1 means the prefix skipped this hit.
+                if (__state.hp < 0f || !__instance) return;
+                try
+                {
+                    CharacterBody body = __instance.body;
+                    if (!adaptiveEnabled.Value || !body || !body.inventory
+                        || !RoR2Content.Items.AdaptiveArmor || __instance.fullCombinedHealth <= 0f)
+                        return;
+                    int stacks = body.inventory.GetItemCountEffective(RoR2Content.Items.AdaptiveArmor);
+                    if (stacks <= 0) return;
 
-                float now = __instance.health + __instance.shield + __instance.barrier;
-                float a = __instance.adaptiveArmorValue;
-                if (now < __state.hp)
-                    a = Mathf.Max(a, __state.adaptive + (__state.hp - now) / __instance.fullCombinedHealth * 100f * 30f * stacks);
-                if (a != __instance.adaptiveArmorValue)
-                    __instance.adaptiveArmorValue = a;
+                    float now = __instance.health + __instance.shield + __instance.barrier;
+                    float a = __instance.adaptiveArmorValue;
+                    if (now < __state.hp)
+                        a = Mathf.Max(a, __state.adaptive + (__state.hp - now) / __instance.fullCombinedHealth * 100f * 30f * stacks);
+                    if (a != __instance.adaptiveArmorValue)
+                        __instance.adaptiveArmorValue = a;
+                }
+                catch { }
             }
-            catch { }
-        }
         }
 
         // --- health and Adaptive Armor baseline ---
