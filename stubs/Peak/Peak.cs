@@ -154,7 +154,7 @@ namespace Portningsbolaget
     {
         public string key = string.Empty;
 
-        private void OnEnable()
+        private void Start()
         {
             var text = GetComponentInChildren<TMP_Text>();
             if (text) text.text = key;
