@@ -33,7 +33,6 @@ namespace RoR2.UI
 
         public object[] formatArgs
         {
-            get => _formatArgs;
             set { _formatArgs = value ?? new object[0]; Apply(); }
         }
 

@@ -129,7 +129,7 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    public enum TextAlignmentOptions { MidlineLeft, Center }
+    public enum TextAlignmentOptions { MidlineLeft = 3, Center }
 
     public enum TextOverflowModes { Ellipsis = 1 }
 
