@@ -216,9 +216,6 @@ namespace RoR2
 
         public void TryToRemotelyRegisterToPortal()
         {
-            var tp = TeleporterInteraction.instance;
-            if (!tp) return;
-            tp.TryAddingPortal(this);
             hasRegisteredToTeleporter = true;
         }
     }
