@@ -216,7 +216,7 @@ namespace RoR2
 
         public void TryToRemotelyRegisterToPortal()
         {
-            hasRegisteredToTeleporter = true;
+            if (TeleporterInteraction.instance) hasRegisteredToTeleporter = true;
         }
     }
 
