@@ -151,6 +151,13 @@ public class PeakTests
         var rows = Rows();
         Assert.Equal("No saved runs were found.", Texts(Assert.Single(rows)[0])[0]);
         Assert.False(rows[0][0].interactable);
+        OpenMenu();
+        Assert.False(Continue.gameObject.activeSelf);
+
+        Save(A);
+        Save(B);
+        SlotStore.Delete(A);
+        Assert.True(File.Exists(QuickSave));
     }
 
     [Fact]

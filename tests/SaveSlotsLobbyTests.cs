@@ -67,8 +67,9 @@ public class SaveSlotsLobbyTests
         Assert.True(SaveSlotsPlugin.LoadSlot(1));
     }
 
-    // The same save is not imported twice, a newer one is; full slots say so and import nothing;
-    // a solo save of this profile is taken when none was made by exactly this lobby.
+    // The same save is not imported twice, a newer one is, never into the slot chosen for the next
+    // new run; full slots say so and import nothing; a solo save of this profile is taken when none
+    // was made by exactly this lobby.
     [Fact]
     public void Import_NewerSaveAgainFullSlotsAndSoloSave()
     {
@@ -81,11 +82,12 @@ public class SaveSlotsLobbyTests
         Assert.Null(SlotMenu.status);
 
         File.SetLastWriteTime(Scenes.ProperSaveFile("save_b"), DateTime.Now.AddHours(1));
+        SaveSlotsPlugin.nextNewRunSlot = 2;
         Reopen();
-        Assert.Equal("Imported your ProperSave save into slot 3.", SlotMenu.status);
+        Assert.Equal("Imported your ProperSave save into slot 4.", SlotMenu.status);
 
         File.SetLastWriteTime(Scenes.ProperSaveFile("save_b"), DateTime.Now.AddHours(2));
-        for (int i = 3; i < 6; i++) File.Copy(SlotStore.PathFor(0), SlotStore.PathFor(i));
+        for (int i = 4; i < 6; i++) File.Copy(SlotStore.PathFor(0), SlotStore.PathFor(i));
         Reopen();
         Assert.StartsWith("Your ProperSave save can't be imported: every slot is full.", StatusLine());
         Assert.Equal(2, File.ReadAllLines(Path.Combine(SaveSlotsPlugin.Folder, "propersave_imported.txt")).Length);

@@ -451,7 +451,7 @@ namespace SaveSlots
         private static string ImportedListPath { get { return Path.Combine(Folder, "propersave_imported.txt"); } }
 
         /// <summary>
-        /// Copies the save ProperSave would continue for this lobby into the first empty slot, once per save (the list of
+        /// Copies the save ProperSave would continue for this lobby into the first empty slot that isn't chosen for the next new run, once per save (the list of
         /// copied ones is kept in the saves folder). The ProperSave file itself is left as it is. Returns a line to show, or null.
         /// </summary>
         internal static string ImportProperSaveFile()
@@ -477,7 +477,8 @@ namespace SaveSlots
                 var imported = ReadImported();
                 if (imported.Contains(id)) return null; // that exact save was already copied
 
-                int slot = SlotStore.FirstEmpty();
+                // The slot chosen for the next new run is kept free, since that run writes over it.
+                int slot = Enumerable.Range(0, SlotCount).Where(i => i != nextNewRunSlot && !SlotStore.Exists(i)).DefaultIfEmpty(-1).First();
                 // A full set of slots imports nothing and records nothing, so the import is tried
                 // again next time.
                 if (slot < 0) return "Your ProperSave save can't be imported: every slot is full. Delete one and open this window again.";

@@ -226,6 +226,12 @@ internal static partial class SlotStore
         // Missing files are skipped, so deleting a slot that has no metadata does not throw.
         if (File.Exists(path)) File.Delete(path);
         if (File.Exists(metaPath)) File.Delete(metaPath);
+        // The game's quicksave of this same run goes too, or the next listing would copy it back
+        // into a slot. A quicksave that can't be read is left alone.
+        string quicksave = Path.Join(Application.persistentDataPath, "quicksave.peak");
+        ParsedSave save = null;
+        try { if (File.Exists(quicksave)) save = ReadSave(File.ReadAllText(quicksave)); } catch { }
+        if (Guid.TryParse(save?.run.runId, out var current) && current == Guid.Parse(runId)) File.Delete(quicksave);
     }
 
     // -- reading the save file ------------------------------------------------
