@@ -478,7 +478,7 @@ namespace SaveSlots
                 if (imported.Contains(id)) return null; // that exact save was already copied
 
                 // The slot chosen for the next new run is kept free, since that run writes over it.
-                int slot = Enumerable.Range(0, SlotCount).Where(i => i != nextNewRunSlot && !SlotStore.Exists(i)).DefaultIfEmpty(-1).First();
+                int slot = SlotStore.FirstEmpty(nextNewRunSlot);
                 // A full set of slots imports nothing and records nothing, so the import is tried
                 // again next time.
                 if (slot < 0) return "Your ProperSave save can't be imported: every slot is full. Delete one and open this window again.";

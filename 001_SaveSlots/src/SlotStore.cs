@@ -185,10 +185,10 @@ namespace SaveSlots
             try { return slot >= 0 && slot < 6 && File.Exists(PathFor(slot)); } catch { return false; }
         }
 
-        public static int FirstEmpty()
+        public static int FirstEmpty(int except = -1)
         {
             for (int i = 0; i < 6; i++)
-                if (!Exists(i))
+                if (i != except && !Exists(i))
                     return i;
             // -1 means all six slots are full.
             return -1;
