@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using EntityStates;
 using HarmonyLib;
 using RoR2;
@@ -11,7 +12,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using BepLogger = BepInEx.Logging.ManualLogSource;
 
 namespace MithrixRunTweaks
 {
@@ -25,7 +25,7 @@ namespace MithrixRunTweaks
         public const string NAME    = "MithrixRunTweaks";
         public const string VERSION = "1.0.0";
 
-        internal static BepLogger Log;
+        internal static ManualLogSource Log;
         internal static MithrixRunTweaksPlugin Instance;
 
         void Awake()
@@ -342,7 +342,7 @@ namespace MithrixRunTweaks
                 // removes only what was added here. If the allowance covers his whole pool, the
                 // hit stays lethal.
                 if (__state.allowed < __state.preHealth + __state.preShield + __state.preBarrier
-                    && ((int)damageInfo.damageType.damageType & (int)DamageType.NonLethal) == 0)
+                    && (damageInfo.damageType.damageType & DamageType.NonLethal) == 0)
                 {
                     damageInfo.damageType.damageType |= DamageType.NonLethal;
                     __state.addedNonLethal = true;
@@ -388,12 +388,12 @@ namespace MithrixRunTweaks
                     // The excess is refunded to health first, then shield, then barrier, each
                     // capped at what that pool lost. Example: excess 300 with 200 health and 150
                     // shield lost refunds 200 health and 100 shield.
-                    float ah = Mathf.Min(excess, dh); excess -= ah;
-                    float as_ = Mathf.Min(excess, ds); excess -= as_;
-                    float ab = Mathf.Min(excess, db);
-                    if (ah > 0f) __instance.Networkhealth = __instance.health + ah;
-                    if (as_ > 0f) __instance.Networkshield = __instance.shield + as_;
-                    if (ab > 0f) __instance.Networkbarrier = __instance.barrier + ab;
+                    float refundHealth = Mathf.Min(excess, dh); excess -= refundHealth;
+                    float refundShield = Mathf.Min(excess, ds); excess -= refundShield;
+                    float refundBarrier = Mathf.Min(excess, db);
+                    if (refundHealth > 0f) __instance.Networkhealth = __instance.health + refundHealth;
+                    if (refundShield > 0f) __instance.Networkshield = __instance.shield + refundShield;
+                    if (refundBarrier > 0f) __instance.Networkbarrier = __instance.barrier + refundBarrier;
                 }
 
                 t.damageAccumulated = 0f;
@@ -500,7 +500,7 @@ namespace MithrixRunTweaks
                     && RoR2Content.Items.BoostHp)
                 {
                     b.master.gameObject.AddComponent<HealthGiven>();
-                    b.inventory.GiveItem(RoR2Content.Items.BoostHp, extra);   // +10% max health per stack
+                    b.inventory.GiveItem(RoR2Content.Items.BoostHp, extra);
                     MithrixRunTweaksPlugin.Log.LogInfo("Mithrix phase " + phase + ": HP x" + healthMult.Value + ".");
                 }
             }
@@ -563,7 +563,7 @@ namespace MithrixRunTweaks
         static IEnumerator ApplyStacks(TeleporterInteraction tp, int n)
         {
             // Waiting one frame lets the teleporter finish its own setup before stacks are added.
-            yield return null;        // after the teleporter has finished setting up
+            yield return null;
             if (!tp || addShrineStack == null) yield break;
 
             int added = 0;

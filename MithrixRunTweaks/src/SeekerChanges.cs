@@ -258,13 +258,9 @@ namespace MithrixRunTweaks
                     __instance.transform.localScale *= size;
                     // The healing radius is set from the base size before this
                     // runs, so it is scaled separately.
-                    ref float r = ref palmHealRadius(__instance);
-                    r *= size;
+                    palmHealRadius(__instance) *= size;
                 }
-                {
-                    ref float healing = ref palmHealingToApply(__instance);
-                    healing *= palmHealing.Value;
-                }
+                palmHealingToApply(__instance) *= palmHealing.Value;
                 ProjectileOverlapAttack overlap = palmOverlap(__instance);
                 if (overlap)
                 {
