@@ -187,7 +187,7 @@ namespace SaveSlots
                 if (field == null)
                     continue;
                 Transform symbol = field.GetValue(behaviour) as Transform;
-                if ((object)symbol != null && symbol)
+                if (symbol)
                     symbol.gameObject.SetActive(false);
             }
             ShrineBehavior shrine = go.GetComponent<ShrineBehavior>();

@@ -550,7 +550,7 @@ namespace SaveSlots
         {
             // Loading waits one frame, so the run doesn't start from inside the button's click
             // handling.
-            yield return null; // out of the button's own event
+            yield return null;
             LoadSlot(slot);
         }
 
@@ -975,7 +975,7 @@ namespace SaveSlots
                 if (!NetworkServer.active || r == null || r.cp.kind != CpKind.Voidling) return true;
                 var vrc = VoidRaidGauntletController.instance;
                 if (!vrc || vrc.phaseEncounters == null) return true;
-                int index = System.Array.IndexOf(vrc.phaseEncounters, __instance);
+                int index = Array.IndexOf(vrc.phaseEncounters, __instance);
                 // This is the same target as in TryOpenVoidGauntlets. Encounters with an index
                 // below it are skipped, so a phase 4 checkpoint skips encounters 0 and 1.
                 int target = Mathf.Min(Mathf.Clamp(r.cp.phase, 2, 5) - 1, 2);
@@ -1085,7 +1085,7 @@ namespace SaveSlots
             if (!pc) return null;
             var nu = pc.networkUser;
             // Masters without a network user are keyed by the master's name.
-            if (!nu) return "master:" + (pc.master ? pc.master.name : "?"); // masters without a network user
+            if (!nu) return "master:" + (pc.master ? pc.master.name : "?");
             var id = nu.id;
             return id.value + "|" + id.strValue + "|" + id.subId;
         }
@@ -1155,7 +1155,7 @@ namespace SaveSlots
                     PortalSpawner best = null;
                     // This is a squared distance of 2.25, so only a spawner of the same name
                     // within 1.5 m is matched.
-                    float bestD = 2.25f; // squared distance, within 1.5 m
+                    float bestD = 2.25f;
                     foreach (var sp in spawners)
                     {
                         if (!sp || Interactables.Clean(sp.gameObject.name) != want.Key) continue;
@@ -1197,14 +1197,14 @@ namespace SaveSlots
 
         // ------------------------------ hooks ------------------------------
 
-        private static bool Saving_Allowed(ConfigEntry<bool> entry) { return NetworkServer.active && entry.Value && activeSlot >= 0 && (restore == null || restore.done) && Run.instance && !Run.instance.isGameOverServer; }
+        private static bool SavingAllowed(ConfigEntry<bool> entry) { return NetworkServer.active && entry.Value && activeSlot >= 0 && (restore == null || restore.done) && Run.instance && !Run.instance.isGameOverServer; }
 
         private static void ShrinePrefix(HalcyoniteShrineInteractable __instance)
         {
             try
             {
                 // Only the shrine's first interaction makes a checkpoint.
-                if (!__instance || __instance.interactions != 0 || !Saving_Allowed(CpShrine)) return;
+                if (!__instance || __instance.interactions != 0 || !SavingAllowed(CpShrine)) return;
                 SaveCheckpoint(new Checkpoint { kind = CpKind.Shrine, anchor = __instance.transform.position, exclude = __instance.gameObject });
             }
             catch (Exception e) { Log.LogError("Shrine checkpoint: " + e); }
@@ -1215,7 +1215,7 @@ namespace SaveSlots
             try
             {
                 var tp = TeleporterInteraction.instance;
-                if (!tp || !tp.isIdle || !Saving_Allowed(CpTeleporter)) return;
+                if (!tp || !tp.isIdle || !SavingAllowed(CpTeleporter)) return;
                 var body = activator ? activator.GetComponent<CharacterBody>() : null;
                 SaveCheckpoint(new Checkpoint { kind = CpKind.Teleporter, anchor = tp.transform.position, spot = body ? body.footPosition : Vector3.zero, exclude = tp.gameObject });
             }
@@ -1226,7 +1226,7 @@ namespace SaveSlots
         {
             try
             {
-                if (__instance == null || !__instance.outer || !Saving_Allowed(CpMithrix)) return;
+                if (__instance == null || !__instance.outer || !SavingAllowed(CpMithrix)) return;
                 var t = __instance.outer.transform;
                 SaveCheckpoint(new Checkpoint { kind = CpKind.Mithrix, anchor = t.position, objectPath = PathOf(t) });
             }
@@ -1237,7 +1237,7 @@ namespace SaveSlots
         {
             try
             {
-                if (!__instance || __instance.isTriggered || !Saving_Allowed(CpFalseSon)) return;
+                if (!__instance || __instance.isTriggered || !SavingAllowed(CpFalseSon)) return;
                 SaveCheckpoint(new Checkpoint { kind = CpKind.FalseSon, anchor = __instance.transform.position });
             }
             catch (Exception e) { Log.LogError("False Son checkpoint: " + e); }
@@ -1248,7 +1248,7 @@ namespace SaveSlots
         {
             try
             {
-                if (!__result || !__instance || !Saving_Allowed(CpVoidling)) return;
+                if (!__result || !__instance || !SavingAllowed(CpVoidling)) return;
                 int g = __instance.gauntletIndex;
                 // Gauntlet 1 saves phase 2, and gauntlet 2 saves phase 3.
                 if (g == 1 || g == 2) SaveCheckpoint(new Checkpoint { kind = CpKind.Voidling, phase = g + 1, anchor = Vector3.zero });
@@ -1259,14 +1259,14 @@ namespace SaveSlots
         private static void VoidlingP4Postfix()
         {
             // Phase 4 is the checkpoint that loads into VoidlingRework's phase 9.
-            try { if (Saving_Allowed(CpVoidling)) SaveCheckpoint(new Checkpoint { kind = CpKind.Voidling, phase = 4, anchor = Vector3.zero }); }
+            try { if (SavingAllowed(CpVoidling)) SaveCheckpoint(new Checkpoint { kind = CpKind.Voidling, phase = 4, anchor = Vector3.zero }); }
             catch (Exception e) { Log.LogError("Voidling phase 4 checkpoint: " + e); }
         }
 
         private static void VoidlingP12Postfix()
         {
             // Phase 5 is the checkpoint that loads into phase 12.
-            try { if (Saving_Allowed(CpVoidling)) SaveCheckpoint(new Checkpoint { kind = CpKind.Voidling, phase = 5, anchor = Vector3.zero }); }
+            try { if (SavingAllowed(CpVoidling)) SaveCheckpoint(new Checkpoint { kind = CpKind.Voidling, phase = 5, anchor = Vector3.zero }); }
             catch (Exception e) { Log.LogError("Voidling phase 12 checkpoint: " + e); }
         }
 
@@ -1295,7 +1295,7 @@ namespace SaveSlots
                 }
                 // The slot is captured now, so a later change to activeSlot doesn't change what
                 // the button loads.
-                int slot = activeSlot; // the button keeps the slot it loads
+                int slot = activeSlot;
                 if (!existing)
                 {
                     var go = Object.Instantiate(__instance.continueButton.gameObject, parent);
@@ -1325,7 +1325,7 @@ namespace SaveSlots
         {
             if (!Run.instance || !NetworkServer.active || !NetworkSession.instance) return;
             // The flag must be set before EndRun, so PostRunPrefix sends the run to the lobby.
-            overridePostRunToLobby = true; // the ended run goes to the lobby
+            overridePostRunToLobby = true;
             NetworkSession.instance.EndRun();
             Instance.StartCoroutine(WaitForLobbyThenLoad(slot));
         }

@@ -86,7 +86,7 @@ internal sealed class SlotListUI : MonoBehaviour
         panel.localRotation = Quaternion.identity;
         panel.localScale = Vector3.one;
         var background = panel.gameObject.AddComponent<Image>();
-        background.color = new Color(0.000f, 0.000f, 0.000f, 0.600f);
+        background.color = new Color(0f, 0f, 0f, 0.6f);
 
         var title = CreateText("SavedRunsTitle", panel, boardTemplate.GetComponentInChildren<TMP_Text>(true));
         var titleRect = title.rectTransform;
@@ -151,7 +151,6 @@ internal sealed class SlotListUI : MonoBehaviour
         var fitter = content.gameObject.AddComponent<ContentSizeFitter>();
         fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
         scrollRect.content = content;
-
     }
 
     private void Refresh(bool includeCurrentQuickSave = true)
@@ -268,7 +267,7 @@ internal sealed class SlotListUI : MonoBehaviour
             // Disabled first because Destroy is deferred, so the component does nothing in the
             // rest of this frame.
             component.enabled = false;
-            UnityEngine.Object.Destroy(component);
+            Destroy(component);
         }
         // Callers read LayoutElement without a null check, so every clone must carry one.
         if (button.GetComponent<LayoutElement>() == null)
@@ -297,9 +296,6 @@ internal sealed class SlotListUI : MonoBehaviour
         if (centered)
         {
             texts[0].alignment = TextAlignmentOptions.Center;
-        }
-        if (centered)
-        {
             HideSecondaryImages(button);
         }
         texts[0].enableAutoSizing = true;

@@ -25,12 +25,12 @@ namespace SaveSlots
         /// Unity's bool conversion treats a destroyed root as false, so this also reads closed
         /// after the dialog is destroyed from outside.
         /// </summary>
-        internal static bool IsOpen => (bool)root;
+        internal static bool IsOpen => root;
 
         internal static void Open()
         {
             // Only opens in the pre-game lobby; a running run blocks it.
-            if (!PreGameController.instance || Run.instance) return; // character-select only
+            if (!PreGameController.instance || Run.instance) return;
             // A second Open repaints the existing window instead of stacking another dialog.
             if (IsOpen) { Refresh(); return; }
             try
@@ -111,7 +111,7 @@ namespace SaveSlots
             }
 
             // Row index i is the slot number passed to SlotStore and to the click handlers.
-            rows = new Row[6];
+            rows = new Row[SaveSlotsPlugin.SlotCount];
             for (int i = 0; i < rows.Length; i++) rows[i] = BuildRow(listGo.transform, i, header, descHost);
 
             box.AddCancelButton("Close");
@@ -365,7 +365,7 @@ namespace SaveSlots
                 // display name instead.
                 if (!prefab && !string.IsNullOrEmpty(info.hostSurvivor))
                     foreach (var def in SurvivorCatalog.allSurvivorDefs)
-                        if ((bool)def && def.bodyPrefab && Language.GetString(def.displayNameToken) == info.hostSurvivor) { prefab = def.bodyPrefab; break; }
+                        if (def && def.bodyPrefab && Language.GetString(def.displayNameToken) == info.hostSurvivor) { prefab = def.bodyPrefab; break; }
                 var body = prefab ? prefab.GetComponent<CharacterBody>() : null;
                 return body ? body.portraitIcon : null;
             }

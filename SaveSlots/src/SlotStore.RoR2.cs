@@ -182,12 +182,12 @@ namespace SaveSlots
         public static bool Exists(int slot)
         {
             // Only slots 0 to 5 exist. Any exception here reports the slot as absent.
-            try { return slot >= 0 && slot < 6 && File.Exists(PathFor(slot)); } catch { return false; }
+            try { return slot >= 0 && slot < SaveSlotsPlugin.SlotCount && File.Exists(PathFor(slot)); } catch { return false; }
         }
 
         public static int FirstEmpty(int except = -1)
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < SaveSlotsPlugin.SlotCount; i++)
                 if (i != except && !Exists(i))
                     return i;
             // -1 means all six slots are full.
@@ -202,7 +202,7 @@ namespace SaveSlots
         {
             int best = -1;
             DateTime bestTime = DateTime.MinValue;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < SaveSlotsPlugin.SlotCount; i++)
             {
                 SlotInfo info = Read(i, false);
                 if (info != null && info.exists && info.savedUtc > bestTime)
