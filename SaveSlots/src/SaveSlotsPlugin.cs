@@ -1195,7 +1195,7 @@ namespace SaveSlots
             }
         }
 
-        // ------------------------------ hooks ------------------------------
+        // ------------------------------ checkpoint and game over hooks ------------------------------
 
         private static bool SavingAllowed(ConfigEntry<bool> entry) { return NetworkServer.active && entry.Value && activeSlot >= 0 && (restore == null || restore.done) && Run.instance && !Run.instance.isGameOverServer; }
 
